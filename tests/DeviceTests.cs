@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using ExtensionDevice_Shelly_Pro1PM_IP;
@@ -22,6 +23,8 @@ public class DeviceTests
         WaitFor(driver, "powerText", "150.0 W");
         Assert.Equal("On", driver.GetCommittedValue("relayText"));
         Assert.StartsWith("Connected - ", (string?)driver.GetCommittedValue("connectionStatus"));
+        string mac = ((string)driver.GetCommittedValue("processorMacText")!).Replace(":", "").ToUpperInvariant();
+        Assert.Contains(mac, NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()));
         await new HttpClient().GetAsync($"http://127.0.0.1:{port}/rpc/Switch.Set?id=0&on=false");
         WaitFor(driver, "relayText", "Off");
         device.Dispose();

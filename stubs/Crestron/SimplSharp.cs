@@ -1,5 +1,5 @@
-// Stands in for Crestron's SDK (Crestron.SimplSharp): logging, timers, the MAC address and the IP
-// address type, done with .NET itself.
+// Stands in for Crestron's SDK (Crestron.SimplSharp and .Cryptography): logging, timers, the MAC address,
+// the IP address type and RSA verification, done with .NET itself.
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
