@@ -1017,8 +1017,8 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
 		}
 
 		/// <summary>
-		/// Bumping the generation voids every pending callback. The timer is stopped outside the
-		/// lock because its callback takes the lock.
+		/// Bumping the generation voids every pending callback, so the request slot is freed here.
+		/// The timer is stopped outside the lock because its callback takes the lock.
 		/// </summary>
 		private void StopStatusTimer()
 		{
@@ -1030,6 +1030,7 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
 				_relayOffLabel.Value = "Off";
 				UpdateRunActivity();
 				_statusGeneration++;
+				_statusRequestInProgress = false;
 				timer = _statusTimer;
 				_statusTimer = null;
 			}

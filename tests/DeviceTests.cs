@@ -130,6 +130,16 @@ public class DeviceTests
         int requests = device.Requests;
         Thread.Sleep(2 * PollPeriodMs + 500);
         Assert.Equal(requests, device.Requests);
+
+        // A poll still in flight at Disconnect must not hold back the first poll after Connect.
+        using var silent = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        ShellyPro1PMDriver pending = Connect(((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+        using TcpClient unanswered = silent.AcceptTcpClient();
+        pending.Disconnect();
+        pending.Connect();
+        Assert.True(silent.AcceptTcpClientAsync().Wait(PollPeriodMs + 500), "no poll after reconnect");
+        pending.Dispose();
     }
 
     private static ShellyPro1PMDevice Start(string password, double watts, out int port)
