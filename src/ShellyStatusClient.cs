@@ -12,7 +12,7 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
     {
         private readonly object gate = new object();
         private readonly ShellyDigest digest = new ShellyDigest();
-        private string lastUrl;
+        private string lastAuthority;
         private string lastPassword;
         private string blockedMessage;
         private int blockedAt;
@@ -69,7 +69,7 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
                 // A client still marked pending means the previous request never completed; it is
                 // replaced rather than reused, as is any client flagged for renewal or tied to a
                 // different host.
-                if (pending != null || renewClient || authority != lastUrl)
+                if (pending != null || renewClient || authority != lastAuthority)
                 {
                     retiring = sharedClient;
                     sharedClient = null;
@@ -79,11 +79,11 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
                 // A new host or password clears the digest state and the rejected-password block.
                 // The rate-limit backoff is cleared only for a new host, or kept when the same
                 // host is still limited, so changing the password cannot skip a 429 wait.
-                if (authority != lastUrl || password != lastPassword)
+                if (authority != lastAuthority || password != lastPassword)
                 {
                     digest.Clear();
                     credentialsRejected = false;
-                    if (authority != lastUrl)
+                    if (authority != lastAuthority)
                     {
                         rateLimited = false;
                         rateLimitAttempts = 0;
@@ -93,7 +93,7 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
                     {
                         blockMilliseconds = 0;
                     }
-                    lastUrl = authority;
+                    lastAuthority = authority;
                     lastPassword = password;
                 }
                 // After a rejected password no request is sent until the host or password changes
