@@ -234,7 +234,7 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
         private readonly object _statusLock = new object();
         private bool _stopping = true;
         private string _statusUrl;
-        private string _lastAuthDiagnostic;
+        private string _lastStatusDiagnostic;
         private readonly ShellyStatusClient _statusClient = new ShellyStatusClient();
         private bool _hasPasswordOverride;
         private string _shellyPasswordKey;
@@ -834,13 +834,13 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
                     _lastSuccessfulStatusTick = Environment.TickCount;
                 _hasFreshStatus = success;
                 Connected = success;
-                string authDiagnostic = success ? "Status received" : (failureReason ?? "Status unavailable");
+                string statusDiagnostic = success ? "Status received" : (failureReason ?? "Status unavailable");
                 // The log is written only when the diagnostic text changes, so repeated failures
                 // do not flood it.
-                if (_lastAuthDiagnostic != authDiagnostic)
+                if (_lastStatusDiagnostic != statusDiagnostic)
                 {
-                    _lastAuthDiagnostic = authDiagnostic;
-                    ErrorLog.Notice("solvaDor Shelly Monitor: " + authDiagnostic);
+                    _lastStatusDiagnostic = statusDiagnostic;
+                    ErrorLog.Notice("solvaDor Shelly Monitor: " + statusDiagnostic);
                 }
                 string licenceText = !_licenseChecked ? "Licence not checked" : (_licenseValid && _licenseStatus == "active" ? "Licensed" : (_licenseValid && _licenseStatus == "trial" ? "Trial" : (_licenseStatus == "key_required" ? "Licence key required" : (_licenseStatus == "expired" ? "Trial expired" : (_licenseStatus == "invalid" ? "Licence key invalid" : (_licenseStatus == "revoked" ? "Licence revoked" : "Licence check unavailable"))))));
                 _connectionStatus.Value = success
@@ -1225,9 +1225,9 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
                 Commit();
                 ErrorLog.Notice("solvaDor Living - Processor MAC: " + processorMac);
             }
-            catch (Exception epMacEx)
+            catch (Exception ex)
             {
-                ErrorLog.Error("solvaDor Living - Could not read processor MAC: " + epMacEx.Message);
+                ErrorLog.Error("solvaDor Living - Could not read processor MAC: " + ex.Message);
             }
             lock (_statusLock)
 			{
