@@ -974,8 +974,7 @@ namespace ExtensionDevice_Shelly_Pro1PM_IP
             }
             try
             {
-                string authorization = ReadShellyPassword();
-				_statusClient.GetAsync(url, authorization, (body, error) =>
+				_statusClient.GetAsync(url, ReadShellyPassword(), (body, error) =>
                 {
                     bool success = false;
                     string powerText = "Unavailable";
